@@ -373,8 +373,16 @@ namespace DALREVIO
 
         private static bool IsValidImage(Stream imageStream)
         {
-
-            return false;
+            try
+            {
+                using (imageStream)
+                using (System.Drawing.Image.FromStream(imageStream))
+                    return true;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
 
