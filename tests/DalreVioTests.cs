@@ -221,6 +221,7 @@ public class DalreVioTests
         }
         string pdf = Path.Combine(dir, "img.pdf");
         ClsImgConvert.ToPDF(png, pdf);
+        using (new FileStream(pdf, FileMode.Open)) { } // ToPDF let go of its file
         var reader = new PdfReader(pdf);
         Assert.Equal(1, reader.NumberOfPages);
         Assert.Contains(Enumerable.Range(0, reader.XrefSize).Select(reader.GetPdfObject).OfType<PrStream>(), s => PdfName.Image.Equals(s.Get(PdfName.Subtype)));

@@ -323,7 +323,8 @@ namespace DALREVIO
         public static void ToPDF(string rutaImagen,string archivoPDF)
         {
             iTextSharp.text.Document doc = new iTextSharp.text.Document();
-            iTextSharp.text.pdf.PdfWriter.GetInstance(doc, new FileStream(archivoPDF, FileMode.Create));
+            FileStream pdf = new FileStream(archivoPDF, FileMode.Create);
+            iTextSharp.text.pdf.PdfWriter.GetInstance(doc, pdf);
             doc.Open();
             using (FileStream image = new FileStream(rutaImagen, FileMode.Open))
             {
@@ -331,6 +332,7 @@ namespace DALREVIO
                 doc.Add(imagen);
             }
                 doc.Close();
+                pdf.Close(); // the LGPL writer, unlike iTextSharp 5's, leaves its stream open
         }
 
         public static void ToGif(string source, string destination)

@@ -347,7 +347,7 @@ namespace PdfUtils
                             // maxwidth of 800 becomes 800x600.
                             var h = Convert.ToInt32(MI.Height / (double)MI.Width * maxwidth);
 
-                            MI.Resize(w, h);
+                            MI.Resize((uint)w, (uint)h);
                         }
 
                         if (toJpeg && MI.Format != MagickFormat.Jpeg)
@@ -816,12 +816,13 @@ namespace PdfUtils
                     {
                         // Pages that are not signed only get the QR image drawn on them. This
                         // branch rewrites destinationFile from srcfile, which is still sourceFile
-                        // until some page has been signed.
+                        // until some page has been signed. The stamp is appended, so a signature
+                        // already in srcfile stays valid.
                         if(stampEvenNotsigned == true)
                         { using (PdfReader reader = new iTextSharp.text.pdf.PdfReader(srcfile))
                             {
                                 using (FileStream fs = new FileStream(destinationFile, FileMode.Create))
-                                using (var st = PdfStamper.CreateSignature(reader, fs, '\0'))
+                                using (var st = new PdfStamper(reader, fs, '\0', true))
 
                                 {
                                     PdfContentByte up = st.GetOverContent(i);
