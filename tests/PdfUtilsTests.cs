@@ -12,16 +12,16 @@ using Xunit;
 
 public class PdfUtilsTests
 {
-    static readonly Lazy<string> Pfx = new Lazy<string>(() => Make.Pfx());
+    static readonly Lazy<string> Pfx = Make.TestPfx;
 
-    static PrStream[] Images(string pdf)
+    public static PrStream[] Images(string pdf)
     {
         var reader = new PdfReader(pdf);
         return Enumerable.Range(0, reader.XrefSize).Select(reader.GetPdfObject).OfType<PrStream>()
             .Where(s => PdfName.Image.Equals(s.Get(PdfName.Subtype))).ToArray();
     }
 
-    static int Number(PdfDictionary d, PdfName key) { return ((PdfNumber)PdfReader.GetPdfObject(d.Get(key))).IntValue; }
+    public static int Number(PdfDictionary d, PdfName key) { return ((PdfNumber)PdfReader.GetPdfObject(d.Get(key))).IntValue; }
 
     static string PageText(string pdf, int page) { return Encoding.ASCII.GetString(new PdfReader(pdf).GetPageContent(page)); }
 

@@ -50,6 +50,8 @@ static class Make
         }
     }
 
+    public static readonly System.Lazy<string> TestPfx = new System.Lazy<string>(() => Pfx());
+
     // A self-signed certificate with its key, in a .pfx with password "secreto", and as PEM files.
     public static string Pfx(string subject = "/CN=Firmante Prueba/O=Acme/C=CL")
     {
