@@ -164,22 +164,41 @@ public class PdfUtilsTests
         Assert.ThrowsAny<Exception>(() => PdfDigitalSignature.countPagesPDF(Path.Combine(dir, "none.pdf")));
     }
 
+    // Whether the page's content draws an image XObject of its resources.
+    static bool DrawsImage(string pdf, int page)
+    {
+        var xobjects = new PdfReader(pdf).GetPageN(page).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject);
+        return xobjects != null && xobjects.Keys.Any(k => PdfName.Image.Equals(((PdfDictionary)PdfReader.GetPdfObject(xobjects.Get(k))).Get(PdfName.Subtype)))
+            && PageText(pdf, page).Contains(" Do");
+    }
+
     [Fact]
     public void SignPdfSignsPagesAndStamps()
     {
-        string dir = Temp.Dir(), src = Make.Pdf(Path.Combine(dir, "s.pdf"), 3);
+        string dir = Temp.Dir(), src = Make.Pdf(Path.Combine(dir, "s.pdf"), 4);
         var s = new PdfDigitalSignature();
         s.SignPDF(src, Path.Combine(dir, "none.pdf"));
         Assert.False(File.Exists(Path.Combine(dir, "none.pdf")));
         s.loadFromFile(Pfx.Value, "secreto");
 
         s.SignPDF(src, Path.Combine(dir, "all.pdf"), -1, 0, 748, 144, 780, "Aprobado", "Santiago");
-        Assert.Equal(new[] { "Firma Pagina 1", "Firma Pagina 2", "Firma Pagina 3" }, AssertLastSignatureValid(Path.Combine(dir, "all.pdf"), out _));
+        Assert.Equal(new[] { "Firma Pagina 1", "Firma Pagina 2", "Firma Pagina 3", "Firma Pagina 4" }, AssertLastSignatureValid(Path.Combine(dir, "all.pdf"), out _));
         Assert.Equal(new[] { "all.pdf", "s.pdf" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
 
-        s.SignPDF(src, Path.Combine(dir, "p2.pdf"), 2, 10, 700, 200, 760, "", "", true);
-        Assert.Equal(new[] { "Firma Pagina 2" }, AssertLastSignatureValid(Path.Combine(dir, "p2.pdf"), out _, false));
-        Assert.Contains("Do", PageText(Path.Combine(dir, "p2.pdf"), 3));
+        // One given page: the signed result is the output, and later passes build on it.
+        s.SignPDF(src, Path.Combine(dir, "p2.pdf"), 2);
+        Assert.Equal(new[] { "Firma Pagina 2" }, AssertLastSignatureValid(Path.Combine(dir, "p2.pdf"), out _));
+        Assert.Equal(new[] { "all.pdf", "p2.pdf", "s.pdf" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
+
+        s.SignPDF(src, Path.Combine(dir, "p2s.pdf"), 2, 10, 700, 200, 760, "", "", true);
+        Assert.Equal(new[] { "Firma Pagina 2" }, AssertLastSignatureValid(Path.Combine(dir, "p2s.pdf"), out _, false));
+        Assert.Equal(new[] { true, true, true }, new[] { 1, 3, 4 }.Select(p => DrawsImage(Path.Combine(dir, "p2s.pdf"), p)));
+
+        s.SignPDF(src, Path.Combine(dir, "p4s.pdf"), 4, 10, 700, 200, 760, "", "", true);
+        Assert.Equal(new[] { "Firma Pagina 4" }, AssertLastSignatureValid(Path.Combine(dir, "p4s.pdf"), out _));
+        Assert.Equal(new[] { true, true, true }, new[] { 1, 2, 3 }.Select(p => DrawsImage(Path.Combine(dir, "p4s.pdf"), p)));
+        Assert.False(DrawsImage(src, 1));
+        Assert.Equal(5, Directory.GetFiles(dir).Length);
     }
 
     [Fact]

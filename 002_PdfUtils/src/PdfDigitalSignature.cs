@@ -792,22 +792,6 @@ namespace PdfUtils
                                 }
                                 reader.Close();
                             }
-                            // After every page but the last, the result is renamed to a numbered
-                            // temporary file that becomes the next pass's source, so
-                            // destinationFile holds the final result only after the last page.
-                            if(i < io)
-                            {
-                                srcfile = destinationFile + ".tmp."+i.ToString() + ".pdf";
-                                if (File.Exists(srcfile))
-                                    File.Delete(srcfile);
-                                
-                                if (File.Exists(destinationFile))
-                                    File.Move(destinationFile, srcfile);
-                                // The temporary file from the page before has already been read
-                                // into the current result, so only the newest one is kept.
-                                if (File.Exists(destinationFile + ".tmp." + (i - 1).ToString() + ".pdf"))
-                                    File.Delete(destinationFile + ".tmp." + (i - 1).ToString() + ".pdf");
-                            }
 
                         }
 
@@ -815,9 +799,9 @@ namespace PdfUtils
                     else
                     {
                         // Pages that are not signed only get the QR image drawn on them. This
-                        // branch rewrites destinationFile from srcfile, which is still sourceFile
-                        // until some page has been signed. The stamp is appended, so a signature
-                        // already in srcfile stays valid.
+                        // branch writes destinationFile from srcfile, the result of the passes
+                        // before it. The stamp is appended, so a signature already in srcfile
+                        // stays valid.
                         if(stampEvenNotsigned == true)
                         { using (PdfReader reader = new iTextSharp.text.pdf.PdfReader(srcfile))
                             {
@@ -840,15 +824,32 @@ namespace PdfUtils
                             }}
 
                     }
-                       
+                    // After every page but the last whose pass wrote destinationFile (signing or
+                    // stamping), the result is renamed to a numbered temporary file that becomes
+                    // the next pass's source.
+                    if(i < io && File.Exists(destinationFile))
+                    {
+                        srcfile = destinationFile + ".tmp."+i.ToString() + ".pdf";
+                        if (File.Exists(srcfile))
+                            File.Delete(srcfile);
+                        File.Move(destinationFile, srcfile);
+                        // The temporary file from the page before has already been read
+                        // into the current result, so only the newest one is kept.
+                        if (File.Exists(destinationFile + ".tmp." + (i - 1).ToString() + ".pdf"))
+                            File.Delete(destinationFile + ".tmp." + (i - 1).ToString() + ".pdf");
+                    }
                     
                 }
                     if(System.IO.File.Exists(qrimage))
                         System.IO.File.Delete(qrimage);
                   // srcfile differs from sourceFile only when a numbered temporary file was
-                  // created, so the caller's input is never deleted here.
+                  // created, so the caller's input is never deleted here. When the last pass
+                  // wrote nothing, that newest temporary file is the result.
                   if(srcfile!= sourceFile && System.IO.File.Exists(srcfile))
-                        System.IO.File.Delete(srcfile);
+                        if (System.IO.File.Exists(destinationFile))
+                            System.IO.File.Delete(srcfile);
+                        else
+                            System.IO.File.Move(srcfile, destinationFile);
 
             }
           
