@@ -19,15 +19,18 @@ public class DalreVioTests
     public class ProviderProbe : MarshalByRefObject
     {
         public P Provider() { return new DalreVioper().m_provider; }
+        public string Encrypt(string text) { return SessionEncryption.Encrypt(text); }
     }
 
     // The provider that DalreVioper picks in an application domain with this configuration.
-    static P ProviderWith(string config)
+    static P ProviderWith(string config) { return With(config, p => p.Provider()); }
+
+    static T With<T>(string config, Func<ProviderProbe, T> call)
     {
         string file = Path.Combine(Temp.Dir(), "app.config");
         File.WriteAllText(file, "<configuration>" + config + "</configuration>");
         var domain = AppDomain.CreateDomain("cfg", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
-        try { return ((ProviderProbe)domain.CreateInstanceAndUnwrap(typeof(ProviderProbe).Assembly.FullName, typeof(ProviderProbe).FullName)).Provider(); }
+        try { return call((ProviderProbe)domain.CreateInstanceAndUnwrap(typeof(ProviderProbe).Assembly.FullName, typeof(ProviderProbe).FullName)); }
         finally { AppDomain.Unload(domain); }
     }
 
@@ -99,7 +102,8 @@ public class DalreVioTests
         Assert.Equal("BLOB ", o.imageType());
         Assert.Equal("4000", o.varchar_max_lenght());
         Assert.Equal("sys_guid() ", o.guidFunction());
-        Assert.Equal(" TO_CLOB ('0A') ", o.getSqBynaryFormat("0A"));
+        Assert.Equal(" TO_BLOB (HEXTORAW ('0A')) ", o.getSqBynaryFormat("0A"));
+        Assert.Equal("TO_CHAR(x,'HH24') ", o.hourFunction("x"));
         Assert.Equal("'a'", o.getSqlStringUnicodeFormat("a"));
         Assert.Contains("ALL_CONSTRAINTS", o.QueryStrGetPrimaryKey("t"));
         var m = For(P.DB_MYSQL);
@@ -107,6 +111,9 @@ public class DalreVioTests
         Assert.Equal("UUID() ", m.guidFunction());
         Assert.Equal("'2024-03-05 14:07:09'", m.getSqDateTimeFormat(dt));
         Assert.Contains("constraint_name = 'PRIMARY'", m.QueryStrGetPrimaryKey("t"));
+        Assert.Equal(@"'a\\b'", m.getSqlStringUnicodeFormat(@"a\b"));
+        Assert.Contains("from sysconstraints c, systables t, sysindexes i, syscolumns col where t.tabname = 't' and t.tabid = c.tabid and i.tabid = c.tabid and i.idxname = c.idxname and col.colno in (i.part1,",
+            System.Text.RegularExpressions.Regex.Replace(For(P.DB_INFORMIX).QueryStrGetPrimaryKey("t"), " +", " "));
         var s = For(P.DB_SQLITE);
         Assert.Equal("datetime() ", s.SystemDateTimeFunction());
         Assert.Equal("hex(randomblob(16))", s.guidFunction());
@@ -122,9 +129,9 @@ public class DalreVioTests
     [Fact]
     public void StaticValueFormatters()
     {
-        Assert.Equal(@"'O''Neil\\x'", DalreVioper.getSqlStringFormat(@"O'Neil\x"));
+        Assert.Equal(@"'O''Neil\x'", DalreVioper.getSqlStringFormat(@"O'Neil\x"));
         Assert.Equal("NULL", DalreVioper.getSqlStringFormat(null));
-        Assert.Equal(@"N'\\''é'", DalreVioper.getSqlUnicodeStringFormat(@"\'é"));
+        Assert.Equal(@"N'\''é'", DalreVioper.getSqlUnicodeStringFormat(@"\'é"));
         Assert.Equal("'a'", DalreVioper.getSqlStringTrimFormat("  a "));
         Assert.Equal("NULL", DalreVioper.getSqlStringNullableBlankFormat(""));
         Assert.Equal("'a'", DalreVioper.getSqlStringNullableBlankFormat("a"));
@@ -169,7 +176,7 @@ public class DalreVioTests
         Assert.Equal("00", Mod11.AddCheckDigit("0"));
         Assert.Equal("61", Mod11.AddCheckDigit("6"));
         Assert.Equal("11111114", Mod11.AddCheckDigit("1111111"));
-        Assert.Equal("12310", Mod11.CalculateCheckDigit("123"));
+        Assert.Equal("1230", Mod11.CalculateCheckDigit("123"));
         Assert.Equal("6", Mod11.GetCheckDigit("123"));
         Assert.Equal("0", Mod11.GetCheckDigit("6"));
         Assert.Equal("9", Mod11.GetCheckDigit("111111111"));
@@ -205,6 +212,15 @@ public class DalreVioTests
         Assert.Equal("sesión 42", SessionEncryption.Decrypt(c));
         Assert.ThrowsAny<Exception>(() => SessionEncryption.Decrypt(Convert.ToBase64String(new byte[16])));
         Assert.Throws<FormatException>(() => SessionEncryption.Decrypt("no base64!"));
+        Assert.NotEqual(c, SessionEncryption.Encrypt("sesión 42"));
+        // The key comes from the SessionEncryptionKey setting, the IV from the first block.
+        byte[] b = Convert.FromBase64String(With("<appSettings><add key='SessionEncryptionKey' value='0123456789abcdef'/></appSettings>", p => p.Encrypt("sesión 42")));
+        using (var aes = System.Security.Cryptography.Aes.Create())
+        {
+            aes.Key = System.Text.Encoding.UTF8.GetBytes("0123456789abcdef");
+            aes.IV = b.Take(16).ToArray();
+            Assert.Equal("sesión 42", System.Text.Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(b, 16, b.Length - 16)));
+        }
     }
 
     [Fact]
@@ -247,6 +263,7 @@ public class DalreVioTests
         using (var back = ClsImgConvert.Base64ToImage(ClsImgConvert.ImageToBase64(img, ImageFormat.Bmp)))
             Assert.Equal(ImageFormat.Bmp, back.RawFormat);
         string file = Path.Combine(dir, "b.bin");
+        File.WriteAllBytes(file, new byte[bytes.Length + 100]);
         ClsImgConvert.ByteArrayToFileWithBinaryWriter(bytes, file);
         Assert.Equal(bytes, File.ReadAllBytes(file));
     }

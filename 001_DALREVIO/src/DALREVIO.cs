@@ -76,7 +76,7 @@ namespace DALREVIO {
                 ProvidersEnum oProv = ProvidersEnum.DB_SQL;
 				// The relative path is resolved against the current working directory, not the
 				// executable folder.
-				XmlTextReader reader = new XmlTextReader("ConnectionString.xml"); 
+				using (XmlTextReader reader = new XmlTextReader("ConnectionString.xml")) 
 			
 				// Every ProviderDB element is read and the last one wins; a file without that
 				// element leaves DB_SQL.
@@ -384,7 +384,7 @@ namespace DALREVIO {
                 case ProvidersEnum.DB_ACCESS:
                 case ProvidersEnum.DB_TEXT:
                 case ProvidersEnum.DB_ORACLE:
-                    return "TO_CHAR(" + sdt + ",'HH') ";
+                    return "TO_CHAR(" + sdt + ",'HH24') ";
 
                 case ProvidersEnum.DB_EXCEL:
                 case ProvidersEnum.DB_ODBC:
@@ -519,9 +519,9 @@ namespace DALREVIO {
             }
             else
             {
-                // Quotes are doubled first, then backslashes are doubled, so O'Neil\x becomes
-                // 'O''Neil\\x'.
-                return "'" + replaceSqlStringQuote(value).Replace(@"\", @"\\") + "'";
+                // Only quotes are doubled, so O'Neil\x becomes 'O''Neil\x': standard SQL reads a
+                // backslash as itself. MySQL's backslash escape is in getSqlStringUnicodeFormat.
+                return "'" + replaceSqlStringQuote(value) + "'";
             }
         }
 
@@ -533,7 +533,7 @@ namespace DALREVIO {
             }
             else
             {
-                return "N'" + replaceSqlStringQuote(value).Replace(@"\", @"\\") + "'";
+                return "N'" + replaceSqlStringQuote(value) + "'";
             }
         }
 
@@ -544,7 +544,7 @@ namespace DALREVIO {
                 return "NULL";
             }
             else
-            { return "'" + replaceSqlStringQuote(value).Trim().Replace(@"\", @"\\") + "'"; }
+            { return "'" + replaceSqlStringQuote(value).Trim() + "'"; }
         }
 
         public static string getSqlFullLikeFormat(string value)
@@ -656,8 +656,11 @@ namespace DALREVIO {
                 case ProvidersEnum.DB_SQL:
                 case ProvidersEnum.DB_SQL2005:            
                     // Only the SQL Server providers get the N prefix for a Unicode literal; all
-                    // others get a plain quoted string.
+                    // others but MySQL get a plain quoted string.
                     return "N" + getSqlStringFormat(value);
+                case ProvidersEnum.DB_MYSQL:
+                    // MySQL reads a backslash in a literal as an escape, so it is doubled there.
+                    return getSqlStringFormat(value == null ? null : value.Replace(@"\", @"\\"));
             }
             return getSqlStringFormat(value);
         }
@@ -675,9 +678,9 @@ namespace DALREVIO {
             switch (m_provider)
             {
                 case ProvidersEnum.DB_ORACLE:
-                    // On Oracle the hex text goes into a quoted TO_CLOB literal instead of a 0x
-                    // binary literal.
-                    return " TO_CLOB ('" + strHex + "') ";
+                    // On Oracle the hex text becomes raw bytes for the BLOB of imageType instead of
+                    // a 0x binary literal.
+                    return " TO_BLOB (HEXTORAW ('" + strHex + "')) ";
 
 
                 default:
@@ -734,7 +737,7 @@ namespace DALREVIO {
 				case ProvidersEnum.DB_MYSQL:
 					return "SELECT kcu.column_name FROM information_schema.key_column_usage kcu \r\n" +
 							"WHERE table_schema = schema() AND    constraint_name = 'PRIMARY'        \r\n" +
-							"AND Upper(table_name) = Upper(" + getSqlStringFormat(psTableName) + ") ";
+							"AND Upper(table_name) = Upper(" + getSqlStringUnicodeFormat(psTableName) + ") ";
 
 				case ProvidersEnum.DB_EXCEL:
 				case ProvidersEnum.DB_ODBC:
@@ -742,9 +745,10 @@ namespace DALREVIO {
 				case ProvidersEnum.DB_DB2:
 				case ProvidersEnum.DB_CLIPPER:
 				case ProvidersEnum.DB_INFORMIX:
-					return	" select col.colname as column_name from sysconstraints c, systables t, syscolumns col where t.tabname = " + getSqlStringFormat(psTableName) + 
+					return	" select col.colname as column_name from sysconstraints c, systables t, sysindexes i, syscolumns col where t.tabname = " + getSqlStringFormat(psTableName) + 
 							"   and t.tabid = c.tabid " +
-							"   and r.constrid = c.constrid " +
+							"   and i.tabid = c.tabid and i.idxname = c.idxname " +
+							"   and col.colno in (i.part1, i.part2, i.part3, i.part4, i.part5, i.part6, i.part7, i.part8, i.part9, i.part10, i.part11, i.part12, i.part13, i.part14, i.part15, i.part16) " +
 							"   and t.tabid  = col.tabid " + 
 							"   and c.constrtype = 'P'";
 

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Net;
+using System.Configuration;
 
 namespace DALREVIO
 {
@@ -54,7 +55,8 @@ namespace DALREVIO
                 vResult = vResult + (int)Char.GetNumericValue(CheckValue[i]) * (CheckValue.Length - i);
             }
             vResult = vResult % 11;
-            return CheckValue + vResult.ToString();
+            // Un resto 10 no cabe en un digito: vale 0, como en GetCheckDigit.
+            return CheckValue + (vResult == 10 ? 0 : vResult).ToString();
         }
 
 
@@ -251,21 +253,22 @@ namespace DALREVIO
 
     public class SessionEncryption
     {
-        // Clave para cifrar y descifrar (debe mantenerse seguro)
-        private static readonly string Key = "CHANGE_ME_16CHAR"; // Clave de 16 caracteres
-        private static readonly string IV = "CHANGE_ME_IV_16B"; // Vector de inicialización
+        // Clave para cifrar y descifrar: el app setting SessionEncryptionKey (16, 24 o 32 caracteres);
+        // sin él, una clave aleatoria que vale mientras dure el proceso.
+        private static readonly byte[] Key = ConfigurationManager.AppSettings["SessionEncryptionKey"] != null
+            ? Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["SessionEncryptionKey"]) : Aes.Create().Key;
 
         public static string Encrypt(string plainText)
         {
             using (Aes aesAlg = Aes.Create())
             {
-                aesAlg.Key = Encoding.UTF8.GetBytes(Key);
-                aesAlg.IV = Encoding.UTF8.GetBytes(IV);
+                aesAlg.Key = Key; // el IV es aleatorio en cada cifrado y va delante del texto cifrado
 
                 ICryptoTransform encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
 
                 using (MemoryStream msEncrypt = new MemoryStream())
                 {
+                    msEncrypt.Write(aesAlg.IV, 0, aesAlg.IV.Length);
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     using (StreamWriter swEncrypt = new StreamWriter(csEncrypt))
                     {
@@ -280,12 +283,13 @@ namespace DALREVIO
         {
             using (Aes aesAlg = Aes.Create())
             {
-                aesAlg.Key = Encoding.UTF8.GetBytes(Key);
-                aesAlg.IV = Encoding.UTF8.GetBytes(IV);
+                byte[] cipher = Convert.FromBase64String(cipherText);
+                aesAlg.Key = Key;
+                aesAlg.IV = cipher.Take(aesAlg.IV.Length).ToArray();
 
                 ICryptoTransform decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
 
-                using (MemoryStream msDecrypt = new MemoryStream(Convert.FromBase64String(cipherText)))
+                using (MemoryStream msDecrypt = new MemoryStream(cipher, aesAlg.IV.Length, cipher.Length - aesAlg.IV.Length))
                 using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                 using (StreamReader srDecrypt = new StreamReader(csDecrypt))
                 {
@@ -393,14 +397,14 @@ namespace DALREVIO
             MemoryStream mStream = new MemoryStream();
             byte[] pData = blob;
             mStream.Write(pData, 0, Convert.ToInt32(pData.Length));
+            // The stream stays open for the bitmap's lifetime, as GDI+ requires.
             Bitmap imagen = new Bitmap(mStream, false);
-            mStream.Dispose();
             return imagen;
         }
 
         public static void ByteArrayToFileWithBinaryWriter(byte[] data, string filePath)
         {
-            using (BinaryWriter writer = new BinaryWriter(File.OpenWrite(filePath)))
+            using (BinaryWriter writer = new BinaryWriter(File.Create(filePath)))
             {
                 writer.Write(data);
                 writer.Close();
@@ -446,16 +450,14 @@ namespace DALREVIO
         {
             // Convert Base64 String to byte[]
             byte[] imageBytes = Convert.FromBase64String(base64String);
-            using (MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length))
-            {
+            // The stream stays open for the image's lifetime, as GDI+ requires.
+            MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
 
-                // Convert byte[] to Image
-                ms.Write(imageBytes, 0, imageBytes.Length);
+            // Convert byte[] to Image
+            ms.Write(imageBytes, 0, imageBytes.Length);
 
-                System.Drawing.Image image = System.Drawing.Image.FromStream(ms, true);
-                ms.Close();
-                return image;
-            }
+            System.Drawing.Image image = System.Drawing.Image.FromStream(ms, true);
+            return image;
         }
 
         public static string imagePathTobase64(string path)
@@ -463,7 +465,8 @@ namespace DALREVIO
             using (MemoryStream ms = new MemoryStream())
             {
                 // Convert Image to byte[] 
-                (System.Drawing.Image.FromFile(path, true) as Bitmap).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(path, true))
+                    (image as Bitmap).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                 byte[] imageBytes = ms.ToArray();
                 // Convert byte[] to Base64 String
                 string base64String = Convert.ToBase64String(imageBytes);
@@ -476,7 +479,8 @@ namespace DALREVIO
             using (MemoryStream ms = new MemoryStream())
             {
 
-                (System.Drawing.Image.FromFile(path, true) as Bitmap).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(path, true))
+                    (image as Bitmap).Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                 byte[] blobImg = ms.ToArray();
                 ms.Close();
                 ms.Dispose();
@@ -486,9 +490,9 @@ namespace DALREVIO
         public static void SaveImage(string imageUrl, string filename, ImageFormat format)
         {
             using (WebClient client = new WebClient())
+            using (Stream stream = client.OpenRead(imageUrl))
+            using (Bitmap bitmap = new Bitmap(stream))
             {
-                Stream stream = client.OpenRead(imageUrl);
-                Bitmap bitmap; bitmap = new Bitmap(stream);
 
                 if (bitmap != null)
                 {
