@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using iTextSharp.text.pdf;
 using PdfUtils;
@@ -25,18 +26,24 @@ public class PdfUtilsTests
 
     static string PageText(string pdf, int page) { return Encoding.ASCII.GetString(new PdfReader(pdf).GetPageContent(page)); }
 
-    // The signature fields, after checking that the last one's CMS is valid over the whole file.
-    public static IList<string> AssertLastSignatureValid(string pdf, out SignedCms cms, bool wholeFile = true)
+    // The signature fields, after checking that each one's CMS is valid over its revision, and
+    // whether the last one covers the whole file.
+    public static IList<string> AssertSignaturesValid(string pdf, out SignedCms cms, bool wholeFile = true)
     {
         var fields = new PdfReader(pdf).AcroFields;
         var names = fields.GetSignatureNames();
-        var dict = fields.GetSignatureDictionary(names.Last());
-        int[] r = dict.GetAsArray(PdfName.Byterange).ArrayList.Select(o => ((PdfNumber)o).IntValue).ToArray();
         byte[] file = File.ReadAllBytes(pdf);
+        int[] r = null;
+        cms = null;
+        foreach (string name in names)
+        {
+            var dict = fields.GetSignatureDictionary(name);
+            r = dict.GetAsArray(PdfName.Byterange).ArrayList.Select(o => ((PdfNumber)o).IntValue).ToArray();
+            cms = new SignedCms(new ContentInfo(file.Skip(r[0]).Take(r[1]).Concat(file.Skip(r[2]).Take(r[3])).ToArray()), true);
+            cms.Decode(dict.GetAsString(PdfName.Contents).GetOriginalBytes());
+            cms.CheckSignature(true);
+        }
         Assert.Equal(wholeFile, file.Length == r[2] + r[3]);
-        cms = new SignedCms(new ContentInfo(file.Skip(r[0]).Take(r[1]).Concat(file.Skip(r[2]).Take(r[3])).ToArray()), true);
-        cms.Decode(dict.GetAsString(PdfName.Contents).GetOriginalBytes());
-        cms.CheckSignature(true);
         return names;
     }
 
@@ -48,7 +55,7 @@ public class PdfUtilsTests
         Assert.Equal("Firmante Prueba", s.getSubjectByKey("CN"));
         Assert.Equal("Acme", s.getSubjectByKey("O"));
         Assert.Null(s.getSubjectByKey("cn"));
-        var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Pfx.Value, "secreto");
+        var cert = new X509Certificate2(Pfx.Value, "secreto");
         Assert.Equal(cert.GetSerialNumberString(), s.getSerialNumber());
         Assert.ThrowsAny<CryptographicException>(() => new PdfDigitalSignature().loadFromFile(Pfx.Value, "otra"));
     }
@@ -57,8 +64,7 @@ public class PdfUtilsTests
     public void SubjectPartWithoutEqualsFallsBackToThePairs()
     {
         var s = new PdfDigitalSignature();
-        s.setX509Certificate(new System.Security.Cryptography.X509Certificates.X509Certificate2(Make.Pfx("/CN=Perez, Juan/O=Acme"), "secreto"));
-        s.afterLoading();
+        s.setX509Certificate(new X509Certificate2(Make.Pfx("/CN=Perez, Juan/O=Acme"), "secreto"));
         Assert.Equal("\"Perez", s.getSubjectByKey("CN"));
         Assert.Equal("Acme", s.getSubjectByKey("O"));
     }
@@ -78,6 +84,8 @@ public class PdfUtilsTests
         Assert.Equal("", PdfDigitalSignature.CompressDecompressSinglePDF(src, src, "", false, 25, true, false));
         Assert.Equal(new[] { "a.pdf", "t.bak.pdf", "t.pdf" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
         Assert.Contains("An error occured", PdfDigitalSignature.CompressDecompressSinglePDF(Path.Combine(dir, "none.pdf"), Path.Combine(dir, "c.pdf"), "", false, 25, false, false));
+        File.WriteAllText(Path.Combine(dir, "bad.pdf"), "no es pdf");
+        Assert.Contains("An error occured", PdfDigitalSignature.CompressDecompressSinglePDF(Path.Combine(dir, "bad.pdf"), Path.Combine(dir, "c.pdf"), "", false, 25, false, false));
     }
 
     [Fact]
@@ -147,11 +155,20 @@ public class PdfUtilsTests
     [Fact]
     public void PageJobs()
     {
-        string dir = Temp.Dir(), src = Make.Pdf(Path.Combine(dir, "s.pdf"), 2);
+        string dir = Temp.Dir(), src = Make.Pdf(Path.Combine(dir, "s.pdf"), 2, Make.Jpeg(200, 100));
         PdfDigitalSignature.reduce(src, Path.Combine(dir, "r.pdf"));
         Assert.Equal(2, PdfDigitalSignature.countPagesPDF(Path.Combine(dir, "r.pdf")));
         PdfDigitalSignature.ToGreyScale(src, Path.Combine(dir, "g.pdf"));
         Assert.Equal(2, PdfDigitalSignature.countPagesPDF(Path.Combine(dir, "g.pdf")));
+        // Rendered, the grey copy has no colour left, and its picture is still there.
+        Make.Run("pdftoppm", "-r 20 -png -singlefile g.pdf g", dir);
+        using (var page = new Bitmap(Path.Combine(dir, "g.png")))
+        {
+            var pixels = Enumerable.Range(0, page.Width * page.Height).Select(p => page.GetPixel(p % page.Width, p / page.Width)).ToList();
+            Assert.All(pixels, c => Assert.True(Math.Abs(c.R - c.G) < 8 && Math.Abs(c.G - c.B) < 8, c.ToString()));
+            Assert.Contains(pixels, c => c.R < 100);
+            Assert.Contains(pixels, c => c.R > 240);
+        }
         PdfDigitalSignature.StampPDF(src, Path.Combine(dir, "st.pdf"), "COPIA CONTROLADA");
         Assert.Contains("(COPIA CONTROLADA)Tj", PageText(Path.Combine(dir, "st.pdf"), 2));
         PdfDigitalSignature.QRText("hola", Path.Combine(dir, "q1.jpg"), 1);
@@ -182,20 +199,20 @@ public class PdfUtilsTests
         s.loadFromFile(Pfx.Value, "secreto");
 
         s.SignPDF(src, Path.Combine(dir, "all.pdf"), -1, 0, 748, 144, 780, "Aprobado", "Santiago");
-        Assert.Equal(new[] { "Firma Pagina 1", "Firma Pagina 2", "Firma Pagina 3", "Firma Pagina 4" }, AssertLastSignatureValid(Path.Combine(dir, "all.pdf"), out _));
+        Assert.Equal(new[] { "Firma Pagina 1", "Firma Pagina 2", "Firma Pagina 3", "Firma Pagina 4" }, AssertSignaturesValid(Path.Combine(dir, "all.pdf"), out _));
         Assert.Equal(new[] { "all.pdf", "s.pdf" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
 
         // One given page: the signed result is the output, and later passes build on it.
         s.SignPDF(src, Path.Combine(dir, "p2.pdf"), 2);
-        Assert.Equal(new[] { "Firma Pagina 2" }, AssertLastSignatureValid(Path.Combine(dir, "p2.pdf"), out _));
+        Assert.Equal(new[] { "Firma Pagina 2" }, AssertSignaturesValid(Path.Combine(dir, "p2.pdf"), out _));
         Assert.Equal(new[] { "all.pdf", "p2.pdf", "s.pdf" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
 
         s.SignPDF(src, Path.Combine(dir, "p2s.pdf"), 2, 10, 700, 200, 760, "", "", true);
-        Assert.Equal(new[] { "Firma Pagina 2" }, AssertLastSignatureValid(Path.Combine(dir, "p2s.pdf"), out _, false));
+        Assert.Equal(new[] { "Firma Pagina 2" }, AssertSignaturesValid(Path.Combine(dir, "p2s.pdf"), out _, false));
         Assert.Equal(new[] { true, true, true }, new[] { 1, 3, 4 }.Select(p => DrawsImage(Path.Combine(dir, "p2s.pdf"), p)));
 
         s.SignPDF(src, Path.Combine(dir, "p4s.pdf"), 4, 10, 700, 200, 760, "", "", true);
-        Assert.Equal(new[] { "Firma Pagina 4" }, AssertLastSignatureValid(Path.Combine(dir, "p4s.pdf"), out _));
+        Assert.Equal(new[] { "Firma Pagina 4" }, AssertSignaturesValid(Path.Combine(dir, "p4s.pdf"), out _));
         Assert.Equal(new[] { true, true, true }, new[] { 1, 2, 3 }.Select(p => DrawsImage(Path.Combine(dir, "p4s.pdf"), p)));
         Assert.False(DrawsImage(src, 1));
         Assert.Equal(5, Directory.GetFiles(dir).Length);
@@ -210,24 +227,53 @@ public class PdfUtilsTests
         Assert.False(File.Exists(Path.Combine(dir, "none.pdf")));
         s.loadFromFile(Pfx.Value, "secreto");
         s.SignPDF2(src, Path.Combine(dir, "d.pdf"), -1, 0, 748, 144, 780, "Aprobado", "Santiago");
-        Assert.Equal(new[] { "Firma Pagina 2" }, AssertLastSignatureValid(Path.Combine(dir, "d.pdf"), out var cms));
+        Assert.Equal(new[] { "Firma Pagina 2" }, AssertSignaturesValid(Path.Combine(dir, "d.pdf"), out var cms));
         Assert.Contains("CN=Firmante Prueba", cms.SignerInfos[0].Certificate.Subject);
         Assert.Contains("Do", PageText(Path.Combine(dir, "d.pdf"), 1));
         Assert.False(File.Exists(src + "tmp.jpg"));
     }
 
     [Fact]
-    public void CheckSignTellsValidFromAltered()
+    public void CheckSignTrustsOnlyATrustedChainAndUnalteredContent()
     {
-        string dir = Path.GetDirectoryName(Pfx.Value);
+        // A CA, its CRL, and a file signed by a certificate that the CA issued.
+        string dir = Temp.Dir();
         File.WriteAllText(Path.Combine(dir, "doc.txt"), "contenido firmado");
-        Make.Run("openssl", "cms -sign -nodetach -binary -outform DER -in doc.txt -signer c.pem -inkey k.pem -out doc.p7m", dir);
+        File.WriteAllText(Path.Combine(dir, "ext.cnf"), "keyUsage=digitalSignature\n");
+        File.WriteAllText(Path.Combine(dir, "ca.cnf"), "[ca]\ndefault_ca=d\n[d]\ndatabase=index.txt\ncrlnumber=crlnum\ndefault_md=sha256\ndefault_crl_days=30\ncrl_extensions=e\n[e]\nauthorityKeyIdentifier=keyid\n");
+        File.WriteAllText(Path.Combine(dir, "index.txt"), "");
+        File.WriteAllText(Path.Combine(dir, "crlnum"), "01\n");
+        Make.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 30 -subj /CN=CA-Prueba", dir);
+        Make.Run("openssl", "req -newkey rsa:2048 -nodes -keyout ee.key -out ee.csr -subj /CN=Firmante", dir);
+        Make.Run("openssl", "x509 -req -in ee.csr -CA ca.pem -CAkey ca.key -CAcreateserial -out ee.pem -days 30 -extfile ext.cnf", dir);
+        Make.Run("openssl", "ca -config ca.cnf -gencrl -keyfile ca.key -cert ca.pem -out ca.crl.pem", dir);
+        Make.Run("openssl", "crl -in ca.crl.pem -outform DER -out ca.crl", dir);
+        Make.Run("openssl", "cms -sign -nodetach -binary -outform DER -in doc.txt -signer ee.pem -inkey ee.key -out doc.p7m", dir);
         string p7m = Path.Combine(dir, "doc.p7m");
-        Assert.True(PdfDigitalSignature.checkSign(p7m));
-        byte[] bytes = File.ReadAllBytes(p7m);
-        int at = Encoding.ASCII.GetString(bytes).IndexOf("contenido");
-        bytes[at] = (byte)'C';
-        File.WriteAllBytes(p7m, bytes);
         Assert.False(PdfDigitalSignature.checkSign(p7m));
+
+        // Mono keeps the trusted roots and the CAs' CRLs in folders under ~/.config/.mono/certs.
+        var ca = new X509Certificate2(Path.Combine(dir, "ca.pem"));
+        string crl = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "certs", "CA", ca.Thumbprint + ".crl");
+        using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            roots.Open(OpenFlags.ReadWrite);
+            roots.Add(ca);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(crl));
+                File.Copy(Path.Combine(dir, "ca.crl"), crl);
+                Assert.True(PdfDigitalSignature.checkSign(p7m));
+                byte[] bytes = File.ReadAllBytes(p7m);
+                bytes[Encoding.ASCII.GetString(bytes).IndexOf("contenido")] = (byte)'C';
+                File.WriteAllBytes(p7m, bytes);
+                Assert.False(PdfDigitalSignature.checkSign(p7m));
+            }
+            finally
+            {
+                roots.Remove(ca);
+                File.Delete(crl);
+            }
+        }
     }
 }

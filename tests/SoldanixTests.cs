@@ -59,8 +59,8 @@ public class SoldanixTests
         Output(Start(dir));
 
         Assert.Equal(new[] { "a.pdf", "bad.pdf.1.reduced.pdf", "sub/b.pdf" }, Files(root + "/out"));
-        Assert.Equal(new[] { "Firma Pagina 1", "Firma Pagina 2" }, PdfUtilsTests.AssertLastSignatureValid(root + "/out/a.pdf", out _));
-        Assert.Single(PdfUtilsTests.AssertLastSignatureValid(root + "/out/sub/b.pdf", out _));
+        Assert.Equal(new[] { "Firma Pagina 1", "Firma Pagina 2" }, PdfUtilsTests.AssertSignaturesValid(root + "/out/a.pdf", out _));
+        Assert.Single(PdfUtilsTests.AssertSignaturesValid(root + "/out/sub/b.pdf", out _));
         var image = PdfUtilsTests.Images(root + "/out/a.pdf").Single();
         Assert.Equal(100, PdfUtilsTests.Number(image, PdfName.Width));
         Assert.Equal(PdfName.Devicegray, image.Get(PdfName.Colorspace));
@@ -82,7 +82,7 @@ public class SoldanixTests
         Configure(dir, settings);
         Output(Start(dir));
         Assert.False(Directory.Exists(root + "/out2"));
-        Assert.Equal(2, PdfUtilsTests.AssertLastSignatureValid(root + "/out/c.pdf", out _).Count);
+        Assert.Equal(2, PdfUtilsTests.AssertSignaturesValid(root + "/out/c.pdf", out _).Count);
         Assert.Matches(@"^c\.[-\d]+\.pdf logfile\.txt$", string.Join(" ", Files(Directory.GetDirectories(root + "/proc2").Single())));
     }
 
@@ -94,7 +94,7 @@ public class SoldanixTests
         string dir = Temp.Dir();
         Configure(dir, settings);
         Output(Start(dir));
-        Assert.Equal(new[] { "Firma Pagina 2" }, PdfUtilsTests.AssertLastSignatureValid(root + "/out/a.pdf", out _));
+        Assert.Equal(new[] { "Firma Pagina 2" }, PdfUtilsTests.AssertSignaturesValid(root + "/out/a.pdf", out _));
     }
 
     [Fact]

@@ -40,7 +40,7 @@ public class TimeStampTests
         }
         finally { WebRequest.DefaultWebProxy = proxy; }
 
-        PdfUtilsTests.AssertLastSignatureValid(Path.Combine(dir, "ts.pdf"), out SignedCms cms);
+        PdfUtilsTests.AssertSignaturesValid(Path.Combine(dir, "ts.pdf"), out SignedCms cms);
         var signer = new CmsSignedData(cms.Encode()).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
         var token = new TimeStampToken(new CmsSignedData(signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken].AttrValues[0].GetEncoded()));
         token.Validate(token.GetCertificates().EnumerateMatches(token.SignerID).Single());

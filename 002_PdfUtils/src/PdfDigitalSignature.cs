@@ -27,6 +27,8 @@ namespace PdfUtils
         public void setX509Certificate(X509Certificate2 cert)
         {
             this.cert = cert;
+            if (cert != null)
+                this.afterLoading();
         }
         public static long BytesBefore { get; set; }
         public static long BytesAfter { get; set; }
@@ -113,8 +115,8 @@ namespace PdfUtils
 
                 try
                 {
-                    // This loop is left only through break, once a reader has been built. A failed
-                    // open closes the stream and tries again.
+                    // This loop is left through break once a reader has been built. A failed open
+                    // closes the stream and is reported by the catch below, as a retry would fail again.
                     while (true)
                     {
                         using (System.IO.Stream inputPdfStream = new FileStream(InputFile, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -133,6 +135,7 @@ namespace PdfUtils
                                 if (PDFdoc != null)
                                     PDFdoc.Close();
                                 inputPdfStream.Close();
+                                throw;
                             }
                     }
 
@@ -251,7 +254,8 @@ namespace PdfUtils
                             // Log Compression Rate
                             if (File.Exists(InputFile) && File.Exists(OutputFile))
                             {
-                                FileInfo srcsize = new FileInfo(InputFile);
+                                // FI holds the input's size from before an overwrite replaced it.
+                                FileInfo srcsize = FI;
                                 // These are static running totals across all calls, so the caller
                                 // is responsible for resetting them.
                                 BytesBefore += srcsize.Length;
@@ -454,16 +458,7 @@ namespace PdfUtils
                 Document document = new Document();
                 PdfCopy pdfCopy = new PdfCopy(document, outputStream);
 
-                document.Open();
-
-                // Copy all pages to the new document
-                for (int pageIndex = 1; pageIndex <= reader.NumberOfPages; pageIndex++)
-                {
-                    PdfImportedPage importedPage = pdfCopy.GetImportedPage(reader, pageIndex);
-                    pdfCopy.AddPage(importedPage);
-                }
-
-                // Clear the resources of image annotations on each page
+                // Clear the resources of image annotations on each page, before the pages are copied
                 for (int i = 1; i <= reader.NumberOfPages; i++)
                 {
                     PdfArray annots = reader.GetPageN(i).GetAsArray(PdfName.ANNOTS);
@@ -478,6 +473,15 @@ namespace PdfUtils
                             }
                         }
                     }
+                }
+
+                document.Open();
+
+                // Copy all pages to the new document
+                for (int pageIndex = 1; pageIndex <= reader.NumberOfPages; pageIndex++)
+                {
+                    PdfImportedPage importedPage = pdfCopy.GetImportedPage(reader, pageIndex);
+                    pdfCopy.AddPage(importedPage);
                 }
 
                 document.Close();
@@ -525,6 +529,7 @@ namespace PdfUtils
                     int W = img.Width;
                     int H = img.Height;
 
+                    using (img)
                     using (Bitmap bmp = new Bitmap(img))
                     {
                         ImageCodecInfo jpegEncoder = ImageCodecInfo.GetImageEncoders()[1];
@@ -583,14 +588,23 @@ namespace PdfUtils
                 {
                     PdfImportedPage importedPage = pdfCopy.GetImportedPage(reader, pageIndex);
                     PdfImportedPage greyscalePage = pdfCopy.GetImportedPage(reader, pageIndex);
-                    PdfContentByte content = pdfCopy.DirectContent;
-                    // Fill the page area with grey
+                    PdfCopy.PageStamp stamp = pdfCopy.CreatePageStamp(greyscalePage);
+                    // White paper under the page, so that the blend below has a backdrop everywhere
+                    PdfContentByte paper = stamp.GetUnderContent();
+                    paper.SetColorFill(new iTextSharp.text.BaseColor(255, 255, 255));
+                    paper.Rectangle(0, 0, importedPage.Width, importedPage.Height);
+                    paper.Fill();
+                    PdfContentByte content = stamp.GetOverContent();
+                    // Fill the page area with grey in the Saturation blend mode: the page keeps
+                    // its lightness and takes the grey's zero saturation.
                     content.SetColorFill(iTextSharp.text.BaseColor.GRAY);
                     content.SaveState();
+                    content.SetGState(new PdfGState { BlendMode = new PdfName("Saturation") });
                     content.SetColorFill(iTextSharp.text.BaseColor.GRAY);
                     content.Rectangle(0, 0, importedPage.Width, importedPage.Height);
                     content.Fill();
                     content.RestoreState();
+                    stamp.AlterContents();
 
                     pdfCopy.AddPage(greyscalePage);
                 }
@@ -645,16 +659,16 @@ namespace PdfUtils
 
         public static void QRText(string qrtext, string filepath,int pixelsPerModule)
         {
-            QRCodeGenerator qrGenerator = new QRCodeGenerator();
+            using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
             // Error correction level Q is used. requestedVersion -1 lets the QR version be chosen
             // from the text length.
-            QRCodeData qrCodeData = qrGenerator.CreateQrCode(qrtext, QRCodeGenerator.ECCLevel.Q, forceUtf8: false, utf8BOM: false, eciMode: QRCodeGenerator.EciMode.Default, requestedVersion: -1);
-            QRCode qr = new QRCode(qrCodeData);
+            using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(qrtext, QRCodeGenerator.ECCLevel.Q, forceUtf8: false, utf8BOM: false, eciMode: QRCodeGenerator.EciMode.Default, requestedVersion: -1))
+            using (QRCode qr = new QRCode(qrCodeData))
 
             // pixelsPerModule sets the size of each QR cell in pixels. SignPDF passes 1, so the
             // bitmap is as small as the code allows.
-            var bitmap = qr.GetGraphic(pixelsPerModule);
-            bitmap.Save(filepath, ImageFormat.Jpeg);
+            using (var bitmap = qr.GetGraphic(pixelsPerModule))
+                bitmap.Save(filepath, ImageFormat.Jpeg);
         }
 
         public static int countPagesPDF(string sourceFile)
@@ -676,8 +690,8 @@ namespace PdfUtils
         public string getSubjectByKey(string key)
         {
             // Matching is exact and case sensitive, and the first match wins. Returns null when
-            // the key is absent. info is set only by afterLoading, so a certificate must be loaded
-            // through one of the load methods first.
+            // the key is absent. info is set by afterLoading, which every way of setting the
+            // certificate calls.
             for(int i = 0; i < info.Count; i++)
             {
                 if (info[i].Key.Equals(key))
@@ -738,7 +752,8 @@ namespace PdfUtils
                                     File.Delete(destinationFile);
 
                                 using (FileStream fs = new FileStream(destinationFile, FileMode.Create))
-                                using (var st = PdfStamper.CreateSignature(reader, fs, '\0'))
+                                // Append mode keeps the signatures of the passes before valid.
+                                using (var st = PdfStamper.CreateSignature(reader, fs, '\0', null, true))
                                 {
                               
                                     iTextSharp.text.pdf.PdfSignatureAppearance sap = st.SignatureAppearance;
@@ -943,9 +958,9 @@ namespace PdfUtils
             // Verificar la firma
             try
             {
-                // true checks only the signature value. The signer's certificate chain is not
-                // validated.
-                signedCms.CheckSignature(new X509Certificate2Collection(), true);
+                // false checks the signature value and validates the signer's certificate chain,
+                // with its revocation status, against the trusted roots.
+                signedCms.CheckSignature(new X509Certificate2Collection(), false);
                 Console.WriteLine("El archivo está firmado correctamente.");
                 return true;
             }
