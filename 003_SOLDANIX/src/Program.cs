@@ -107,7 +107,7 @@ namespace SOLDANIX
                     {
                         if (!string.IsNullOrEmpty(versionKeyName) && versionKeyName.StartsWith("v"))
                         {
-                            RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
+                            using (RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName))
                             if (versionKey != null && versionKey.GetValue("Version") != null)
                             {
                                 string name = versionKey.GetValue("Version").ToString();
