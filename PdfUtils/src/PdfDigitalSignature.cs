@@ -511,7 +511,7 @@ namespace PdfUtils
                 PdfName filter;
 
                 try {
-                     image = new PdfImageObject((PRStream)stream);
+                     image = new PdfImageObject(stream);
                      filter = (PdfName)image.Get(PdfName.FILTER);
 
                     // Images using these filters are left as they are.
@@ -915,8 +915,8 @@ namespace PdfUtils
                     // pass, after the other pages have been drawn.
                     if (i == pdfReader.NumberOfPages)
                     {
-                        IExternalSignature externalSignature = (IExternalSignature)new X509Certificate2Signature(cert, "SHA-256");
-                        MakeSignature.SignDetached(signatureAppearance, externalSignature, (ICollection<Org.BouncyCastle.X509.X509Certificate>)chain, (ICollection<ICrlClient>)null, (IOcspClient)null, (ITSAClient)null, 0, CryptoStandard.CMS);
+                        IExternalSignature externalSignature = new X509Certificate2Signature(cert, "SHA-256");
+                        MakeSignature.SignDetached(signatureAppearance, externalSignature, chain, null, null, null, 0, CryptoStandard.CMS);
                     }
                     else
                     {
@@ -927,11 +927,11 @@ namespace PdfUtils
                            image2.ScaleToFit(45, 45);
                         image2.SetAbsolutePosition(left, bottom);
                         over.AddImage(image2);
-                        ColumnText columnText = new ColumnText((PdfContentByte)over);
+                        ColumnText columnText = new ColumnText(over);
                         // The text column starts 45 points right of the left edge, which matches
                         // the 45-point limit on the QR image drawn beside it.
-                        columnText.SetSimpleColumn(new Rectangle((float)(left+45) , top, right, bottom));
-                        columnText.AddElement((IElement)new Paragraph(computerInfo, FontFactory.GetFont("Arial", 5f, iTextSharp.text.BaseColor.BLACK)));
+                        columnText.SetSimpleColumn(new Rectangle(left+45 , top, right, bottom));
+                        columnText.AddElement(new Paragraph(computerInfo, FontFactory.GetFont("Arial", 5f, iTextSharp.text.BaseColor.BLACK)));
                         columnText.Go();
                     }
                     }
