@@ -42,7 +42,7 @@ namespace DALREVIO {
             // Starting value, used when the data-access layer reports SQL Server; every path below
             // assigns m_provider again.
             m_provider = ProvidersEnum.DB_SQL;
-            var provideraux = new DataAccess() ;;
+            var provideraux = new DataAccess() ;
             switch (provideraux.Provider)  
             {
                 case EnumProviders.SQLServer:

@@ -395,8 +395,7 @@ namespace DALREVIO
         public static Bitmap ByteToImage(byte[] blob)
         {
             MemoryStream mStream = new MemoryStream();
-            byte[] pData = blob;
-            mStream.Write(pData, 0, Convert.ToInt32(pData.Length));
+            mStream.Write(blob, 0, blob.Length);
             // The stream stays open for the bitmap's lifetime, as GDI+ requires.
             Bitmap imagen = new Bitmap(mStream, false);
             return imagen;

@@ -96,7 +96,7 @@ namespace PdfUtils
             {
                 System.IO.FileInfo FI = new System.IO.FileInfo(InputFile);
                 DateTime CreationTime = FI.CreationTime;
-                DateTime LastAccessTime = FI.LastWriteTime;
+                DateTime LastWriteTime = FI.LastWriteTime;
 
                 PdfReader PDFdoc = null;
                 string TempFile = "";
@@ -346,12 +346,11 @@ namespace PdfUtils
                     {
                         if (maxwidth > 0 && MI.Width > maxwidth)
                         {
-                            var w = maxwidth;
                             // Height is scaled to keep the aspect ratio. Example: 1600x1200 with a
                             // maxwidth of 800 becomes 800x600.
                             var h = Convert.ToInt32(MI.Height / (double)MI.Width * maxwidth);
 
-                            MI.Resize((uint)w, (uint)h);
+                            MI.Resize((uint)maxwidth, (uint)h);
                         }
 
                         if (toJpeg && MI.Format != MagickFormat.Jpeg)
@@ -523,8 +522,6 @@ namespace PdfUtils
                     // GetDrawingImage can return null, and such images are skipped.
                     if (img == null)
                         continue;
-
-                    PdfImageObject.ImageBytesType type  = image.GetImageBytesType();
 
                     int W = img.Width;
                     int H = img.Height;

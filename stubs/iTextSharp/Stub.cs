@@ -96,8 +96,6 @@ namespace iTextSharp.text.pdf.parser
     // The picture of an image XObject stream, as ReduceResolution reads it.
     public class PdfImageObject
     {
-        public enum ImageBytesType { PNG, JPG, JP2, CCITT, JBIG2 }
-
         private readonly PrStream stream;
 
         public PdfImageObject(PrStream stream)
@@ -111,25 +109,10 @@ namespace iTextSharp.text.pdf.parser
             return PdfReader.GetPdfObject(stream.Get(key));
         }
 
-        // The kind of data the stream holds, from its filter.
-        public ImageBytesType GetImageBytesType()
-        {
-            PdfObject filter = Get(PdfName.Filter);
-            if (PdfName.Dctdecode.Equals(filter))
-                return ImageBytesType.JPG;
-            if (PdfName.Jpxdecode.Equals(filter))
-                return ImageBytesType.JP2;
-            if (PdfName.Ccittfaxdecode.Equals(filter))
-                return ImageBytesType.CCITT;
-            if (PdfName.Jbig2Decode.Equals(filter))
-                return ImageBytesType.JBIG2;
-            return ImageBytesType.PNG;
-        }
-
         // DCTDecode data is a whole JPEG file, which System.Drawing decodes; other data gives null.
         public DrawingImage GetDrawingImage()
         {
-            if (GetImageBytesType() != ImageBytesType.JPG)
+            if (!PdfName.Dctdecode.Equals(Get(PdfName.Filter)))
                 return null;
             return DrawingImage.FromStream(new MemoryStream(PdfReader.GetStreamBytesRaw(stream)));
         }
