@@ -159,7 +159,7 @@ namespace PdfUtils
                             // The first pass flattens form fields and writes into memory. The
                             // second pass reads that result back and copies it page by page with
                             // PdfSmartCopy, which lets identical resources be shared.
-                            PdfStamper ST = new PdfStamper(PDFdoc, PDFStreamSource, '5');
+                            PdfStamper ST = new PdfStamper(PDFdoc, PDFStreamSource, PdfWriter.VERSION_1_5);
                             ST.Writer.CompressionLevel = PdfStream.BEST_COMPRESSION;
 
                             ST.FormFlattening = true;
@@ -588,7 +588,7 @@ namespace PdfUtils
                     PdfCopy.PageStamp stamp = pdfCopy.CreatePageStamp(greyscalePage);
                     // White paper under the page, so that the blend below has a backdrop everywhere
                     PdfContentByte paper = stamp.GetUnderContent();
-                    paper.SetColorFill(new iTextSharp.text.BaseColor(255, 255, 255));
+                    paper.SetColorFill(iTextSharp.text.BaseColor.WHITE);
                     paper.Rectangle(0, 0, importedPage.Width, importedPage.Height);
                     paper.Fill();
                     PdfContentByte content = stamp.GetOverContent();

@@ -57,6 +57,7 @@ public static class ITextSharp5Names
     {
         public static BaseColor BLACK => BaseColor.Black;
         public static BaseColor GRAY => BaseColor.Gray;
+        public static BaseColor WHITE => BaseColor.White;
     }
 
     extension(PdfStream)
