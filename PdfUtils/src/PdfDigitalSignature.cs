@@ -39,10 +39,10 @@ namespace PdfUtils
 
             // Opens the system certificate picker with single selection. Returns false if the user
             // picks nothing.
-            X509Certificate2Collection coll2 = X509Certificate2UI.SelectFromCollection(store.Certificates, null, null, X509SelectionFlag.SingleSelection);
-            if (coll2.Count > 0)
+            X509Certificate2Collection selection = X509Certificate2UI.SelectFromCollection(store.Certificates, null, null, X509SelectionFlag.SingleSelection);
+            if (selection.Count > 0)
             {
-                cert = coll2[0];
+                cert = selection[0];
                 this.afterLoading();
                 return true;
             }
@@ -74,16 +74,16 @@ namespace PdfUtils
                 // The fallback keeps only the parts that contain '='. The key loses leading
                 // spaces, but the value keeps its text as it is, up to any second '='.
                 info = new List<KeyValuePair<string, string>>();
-                foreach (var ax in cert.Subject.Split(','))
+                foreach (var part in cert.Subject.Split(','))
                 {
-                    var pair = ax.Split('=');
+                    var pair = part.Split('=');
                     if(pair != null && pair.Length > 1)
                     {
                         KeyValuePair<string, string> p = new KeyValuePair<string, string>(pair[0].TrimStart(' '), pair[1]);
                         info.Add(p);
                     }
 
-                    Console.WriteLine(ax);
+                    Console.WriteLine(part);
                 }
             }
         }
@@ -315,12 +315,12 @@ namespace PdfUtils
             // channel, and a volume of 128 gives r of about 150.
             var intensity = (r + g + b) / 3f;
             var ratio = volume / 255f;
-            var ane = 1 - ratio;
+            var inverseRatio = 1 - ratio;
 
             return Color.FromArgb(color.A
-            , Convert.ToInt32((r * ane) + (intensity * ratio))
-            , Convert.ToInt32((g * ane) + (intensity * ratio))
-            , Convert.ToInt32((b * ane) + (intensity * ratio))
+            , Convert.ToInt32((r * inverseRatio) + (intensity * ratio))
+            , Convert.ToInt32((g * inverseRatio) + (intensity * ratio))
+            , Convert.ToInt32((b * inverseRatio) + (intensity * ratio))
             );
         }
         public static byte[] CopyImageToByteArray(Image theImage)
@@ -725,12 +725,12 @@ namespace PdfUtils
                 string qrimage = sourceFile + "tmp.jpg";
                 QRText(computerInfo, qrimage,1);
                 iTextSharp.text.pdf.PdfReader pdfpagereader = new iTextSharp.text.pdf.PdfReader(sourceFile);
-                int io = pdfpagereader.NumberOfPages;
+                int numberOfPages = pdfpagereader.NumberOfPages;
                 pdfpagereader.Close();
                 string srcfile = sourceFile;
                 if (System.IO.File.Exists( destinationFile))
                     System.IO.File.Delete(destinationFile);
-                for (int i = 1; i <= io; i++)
+                for (int i = 1; i <= numberOfPages; i++)
                 {
                     // A pagetosign of zero or less signs every page; a positive value signs only
                     // that page number.
@@ -839,7 +839,7 @@ namespace PdfUtils
                     // After every page but the last whose pass wrote destinationFile (signing or
                     // stamping), the result is renamed to a numbered temporary file that becomes
                     // the next pass's source.
-                    if(i < io && File.Exists(destinationFile))
+                    if(i < numberOfPages && File.Exists(destinationFile))
                     {
                         srcfile = destinationFile + ".tmp."+i.ToString() + ".pdf";
                         if (File.Exists(srcfile))

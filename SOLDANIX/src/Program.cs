@@ -295,12 +295,12 @@ namespace SOLDANIX
                 {
                     // One subfolder per run is named from processDate, taken once at startup.
                     // Every file in the run therefore archives under the same timestamped folder.
-                    string SubFolder = string.Format("{0:yyyy-MM-dd-HH-mm-ss-fff}\\", processDate);
-                    if (!Directory.Exists(ProcessFolder + SubFolder))
+                    string RunFolder = string.Format("{0:yyyy-MM-dd-HH-mm-ss-fff}\\", processDate);
+                    if (!Directory.Exists(ProcessFolder + RunFolder))
                     {
-                        Directory.CreateDirectory(ProcessFolder + SubFolder);
+                        Directory.CreateDirectory(ProcessFolder + RunFolder);
                     }
-                    logger = new DALREVIO.Logger(ProcessFolder+ SubFolder+"logfile.txt");
+                    logger = new DALREVIO.Logger(ProcessFolder+ RunFolder+"logfile.txt");
                 }
 
                 string CertificateFile = objPdfsigner.CertificateFile;
@@ -495,15 +495,15 @@ namespace SOLDANIX
                                 {
                                     subFolder = baseDir.Substring(SourceFolder.Length);
                                 }
-                                string SubFolder = string.Format("{0:yyyy-MM-dd-HH-mm-ss-fff}\\", processDate);
-                                if (!Directory.Exists(ProcessFolder + SubFolder + subFolder))
+                                string RunFolder = string.Format("{0:yyyy-MM-dd-HH-mm-ss-fff}\\", processDate);
+                                if (!Directory.Exists(ProcessFolder + RunFolder + subFolder))
                                 {
-                                    Directory.CreateDirectory(ProcessFolder + SubFolder + subFolder);
+                                    Directory.CreateDirectory(ProcessFolder + RunFolder + subFolder);
                                 }
                                 // The archived original gets a millisecond timestamp in its name,
                                 // so two files with the same name from different runs, or within
                                 // one run, do not collide in File.Move.
-                                string arqMove = ProcessFolder + SubFolder + subFolder + Path.GetFileNameWithoutExtension(file) + string.Format(".{0:yyyy-MM-dd-HH-mm-ss-fff}.pdf",DateTime.Now);
+                                string arqMove = ProcessFolder + RunFolder + subFolder + Path.GetFileNameWithoutExtension(file) + string.Format(".{0:yyyy-MM-dd-HH-mm-ss-fff}.pdf",DateTime.Now);
                                 File.Move(file, arqMove);
 
                                 // After the move, the file's own folder is removed if nothing is
